@@ -1,0 +1,6 @@
+namespace BelroRen.Mobile
+{
+	public class Resource : global::_Microsoft.Android.Resource.Designer.ResourceConstant
+	{
+	}
+}
