@@ -1,0 +1,7 @@
+namespace BelroRen.Shared.Metadata;
+
+public sealed record WidgetQuestioningDefinition
+{
+    public IReadOnlyList<WidgetQuestionFilterFieldDefinition> AllowedFilterFields { get; init; } = [];
+    public IReadOnlyList<string> ExampleQuestions { get; init; } = [];
+}
