@@ -25,7 +25,7 @@ internal static class ReadOnlyMetricResultReader
         // the fallback reader and gets status "Unknown".
         var metric = query.MetricId switch
         {
-            "manufacturing/oee-overall" => await ReadScalarMetricAsync(reader, query, "Overall Equipment Effectiveness", "%", higherIsBetter: false, criticalThreshold: 65m, warningThreshold: 80m, cancellationToken),
+            "manufacturing/oee-overall" => await ReadScalarMetricAsync(reader, query, "Overall Equipment Effectiveness", "%", higherIsBetter: true, criticalThreshold: 65m, warningThreshold: 80m, cancellationToken),
             "manufacturing/scrap-rate-trend" => await ReadSeriesMetricAsync(reader, query, "Weekly Scrap Rate", "%", higherIsBetter: false, criticalThreshold: 4m, warningThreshold: 2.5m, cancellationToken),
             "manufacturing/downtime-minutes" => await ReadScalarMetricAsync(reader, query, "Downtime Minutes", "min", higherIsBetter: false, criticalThreshold: 120m, warningThreshold: 60m, cancellationToken),
             "inventory/critical-stockouts" => await ReadInventoryStockoutsAsync(reader, query, cancellationToken),
