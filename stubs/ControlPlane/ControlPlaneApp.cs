@@ -15,11 +15,13 @@ public static class ControlPlaneApp
         var builder = WebApplication.CreateBuilder(args);
         builder.Services.AddBelroRenApplication();
         builder.Services.AddSingleton<AgentTunnel>();
+        builder.Services.AddSingleton<UserDirectory>();
         builder.Services.AddProblemDetails();
 
         var app = builder.Build();
         MapAgentTunnel(app);
         MapOperatorCalls(app);
+        MapPhoneCalls(app);
         return app;
     }
 
@@ -35,7 +37,7 @@ public static class ControlPlaneApp
         {
             if (!tunnel.IsConnected(agentId))
             {
-                return Results.Problem(detail: $"Agent '{agentId}' has not connected.", statusCode: StatusCodes.Status404NotFound);
+                return Problem(StatusCodes.Status404NotFound, $"Agent '{agentId}' has not connected.");
             }
 
             var request = await tunnel.ReceiveAsync(agentId, cancellationToken);
@@ -67,5 +69,51 @@ public static class ControlPlaneApp
         });
     }
 
+    private static void MapPhoneCalls(WebApplication app)
+    {
+        app.MapPost("api/v1/auth/sign-in", (SignInRequest signIn, UserDirectory users) =>
+            users.SignIn(signIn.UserName, signIn.Password) is var (user, accessToken)
+                ? Results.Ok(new { user.UserName, user.DisplayName, user.TenantId, user.DashboardRole, AccessToken = accessToken })
+                : Problem(StatusCodes.Status401Unauthorized, "The user name or password is incorrect."));
+
+        app.MapPost("api/v1/auth/change-password", (ChangePasswordRequest change, HttpRequest request, UserDirectory users) =>
+        {
+            if (users.FindByToken(request) is not { } user)
+            {
+                return SignInRequired();
+            }
+
+            if (user.Password != change.CurrentPassword)
+            {
+                return Problem(StatusCodes.Status401Unauthorized, "The current password is incorrect.");
+            }
+
+            if (string.IsNullOrWhiteSpace(change.NewPassword))
+            {
+                return Problem(StatusCodes.Status400BadRequest, "The new password must not be blank.");
+            }
+
+            if (change.NewPassword != change.ConfirmNewPassword)
+            {
+                return Problem(StatusCodes.Status400BadRequest, "The new password and its confirmation differ.");
+            }
+
+            users.ChangePassword(user, change.NewPassword);
+            return Results.NoContent();
+        });
+
+        app.MapGet("api/v1/talk-to-database/sources", (HttpRequest request, UserDirectory users, AgentTunnel tunnel) =>
+            users.FindByToken(request) is { } user ? Results.Ok(tunnel.HasAgent(user.TenantId)) : SignInRequired());
+    }
+
+    private static IResult SignInRequired() =>
+        Problem(StatusCodes.Status401Unauthorized, $"Sign in is required: send a valid {UserDirectory.AccessTokenHeader} header.");
+
+    private static IResult Problem(int statusCode, string detail) => Results.Problem(detail: detail, statusCode: statusCode);
+
     private sealed record AgentConnectRequest(string TenantId, string AgentId);
+
+    private sealed record SignInRequest(string UserName, string Password);
+
+    private sealed record ChangePasswordRequest(string CurrentPassword, string NewPassword, string ConfirmNewPassword);
 }

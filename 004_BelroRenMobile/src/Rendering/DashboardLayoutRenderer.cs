@@ -790,13 +790,14 @@ public sealed class DashboardLayoutRenderer
 
     private static IReadOnlyList<string> GetSummaryColumns(WidgetDefinition widget, KpiMetricSnapshot? metric)
     {
-        // Columns configured on the widget take precedence. Each uses its Field, or its Header
-        // when the Field is blank, with case-insensitive duplicates dropped and at most 4 kept.
-        // Without them, up to 4 keys from the rows are used, and then the fixed Label, Value and
-        // Status columns.
+        // Columns configured on the widget take precedence where the rows carry them in their
+        // cells. Each uses its Field, or its Header when the Field is blank, with case-insensitive
+        // duplicates dropped and at most 4 kept. Without any, up to 4 keys from the rows are used,
+        // and then the fixed Label, Value and Status columns.
         var widgetColumns = widget.Columns?
             .Select(column => string.IsNullOrWhiteSpace(column.Field) ? column.Header : column.Field)
             .Where(column => !string.IsNullOrWhiteSpace(column))
+            .Where(column => metric?.SummaryRows.Any(row => row.Cells.ContainsKey(column)) == true)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Take(4)
             .ToArray();

@@ -69,9 +69,9 @@ public sealed class ApiWidgetQuestionService : IWidgetQuestionService
     /// status line such as "Widget question API returned 500 Internal Server Error." when the body
     /// is empty.
     /// </summary>
-    private static async Task<string> ReadErrorMessageAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    internal static async Task<string> ReadErrorMessageAsync(HttpResponseMessage response, CancellationToken cancellationToken, string apiName = "Widget question API")
     {
-        var fallbackMessage = $"Widget question API returned {(int)response.StatusCode} {response.ReasonPhrase}.";
+        var fallbackMessage = $"{apiName} returned {(int)response.StatusCode} {response.ReasonPhrase}.";
         var rawPayload = await response.Content.ReadAsStringAsync(cancellationToken);
         if (string.IsNullOrWhiteSpace(rawPayload))
         {

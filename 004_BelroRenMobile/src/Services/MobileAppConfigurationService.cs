@@ -13,8 +13,11 @@ public sealed class MobileAppConfigurationService : IMobileAppConfigurationServi
         return new Uri(apiBaseUrl, UriKind.Absolute);
     }
 
+    /// <summary>
+    /// The environment variable BELROREN_CONTROL_PLANE_URL, when set, comes before the constant.
+    /// </summary>
     public Task<string> GetApiBaseUrlAsync(CancellationToken cancellationToken = default)
-        => Task.FromResult(NormalizeBaseUrl(ControlPlaneBaseUrl));
+        => Task.FromResult(NormalizeBaseUrl(Environment.GetEnvironmentVariable("BELROREN_CONTROL_PLANE_URL") ?? ControlPlaneBaseUrl));
 
     /// <summary>
     /// Throws InvalidOperationException for a blank, non-absolute or non-HTTP(S) value; surrounding
