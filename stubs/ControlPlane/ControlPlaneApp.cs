@@ -1,6 +1,8 @@
 using BelroRen.Application;
 using BelroRen.Application.Abstractions;
 using BelroRen.Shared.Integration;
+using BelroRen.Shared.Metadata;
+using BelroRen.Shared.Metrics;
 using BelroRen.Shared.Tenancy;
 
 namespace BelroRen.Stubs.ControlPlane;
@@ -104,7 +106,54 @@ public static class ControlPlaneApp
 
         app.MapGet("api/v1/talk-to-database/sources", (HttpRequest request, UserDirectory users, AgentTunnel tunnel) =>
             users.FindByToken(request) is { } user ? Results.Ok(tunnel.HasAgent(user.TenantId)) : SignInRequired());
+
+        app.MapPost("api/v1/widget-queries/resolve", async (WidgetQuestionRequest question, HttpRequest request, UserDirectory users, IDashboardDefinitionService dashboards, IMetricCatalogService metrics, CancellationToken cancellationToken) =>
+        {
+            if (users.FindByToken(request) is not { } user)
+            {
+                return SignInRequired();
+            }
+
+            var tenant = new TenantContext(user.TenantId, user.UserName, question.DashboardRole);
+            var dashboard = await dashboards.GetDashboardAsync(tenant, cancellationToken);
+            if (dashboard.LayoutGrid.Widgets.FirstOrDefault(widget => widget.Id == question.WidgetId) is not { } widget)
+            {
+                return Problem(StatusCodes.Status404NotFound, $"Widget '{question.WidgetId}' is not on the {question.DashboardRole} dashboard.");
+            }
+
+            var metric = (await metrics.GetMetricsAsync(tenant, [widget.Properties.GetValueOrDefault("metricId", string.Empty)], cancellationToken))[0];
+            return Results.Ok(WidgetQuestionResolver.Resolve(question, widget, metric));
+        });
+
+        app.MapPost("api/v1/talk-to-database/ask", (TalkToDatabaseQuestion question, HttpRequest request, UserDirectory users, AgentTunnel tunnel, CancellationToken cancellationToken) =>
+        {
+            if (users.FindByToken(request) is not { } user)
+            {
+                return Task.FromResult(SignInRequired());
+            }
+
+            // Stands in for the text-to-SQL service: the question itself is the SQL of a custom
+            // Summary query.
+            var query = new EnterpriseReadQuery
+            {
+                TenantId = user.TenantId,
+                MetricId = "talk-to-database",
+                SqlText = question.QuestionText,
+                ResultShape = "Summary",
+                DisplayName = question.QuestionText,
+                Parameters = new Dictionary<string, string> { ["custom_metric"] = "true" }
+            };
+            return tunnel.SendAsync(
+                new AgentDataRequest { TenantId = user.TenantId, Query = query },
+                response => response.ErrorMessage is not null
+                    ? Problem(StatusCodes.Status400BadRequest, response.ErrorMessage)
+                    : Results.Ok(ToAnswer(response.Metrics.SelectMany(metric => metric.SummaryRows).ToArray())),
+                cancellationToken);
+        });
     }
+
+    private static TalkToDatabaseAnswerResponse ToAnswer(IReadOnlyList<SummaryRow> rows) =>
+        new() { Answer = $"{rows.Count} rows", Rows = rows };
 
     private static IResult SignInRequired() =>
         Problem(StatusCodes.Status401Unauthorized, $"Sign in is required: send a valid {UserDirectory.AccessTokenHeader} header.");
@@ -116,4 +165,6 @@ public static class ControlPlaneApp
     private sealed record SignInRequest(string UserName, string Password);
 
     private sealed record ChangePasswordRequest(string CurrentPassword, string NewPassword, string ConfirmNewPassword);
+
+    private sealed record TalkToDatabaseQuestion(string DashboardRole, string QuestionText);
 }

@@ -56,7 +56,7 @@ internal sealed class HostScreen(Window window)
         {
             var placeholder = command[5..colon].Trim();
             var input = Visible(CurrentPage).OfType<InputView>()
-                .FirstOrDefault(view => (view as Entry)?.Placeholder == placeholder || (view as Editor)?.Placeholder == placeholder);
+                .FirstOrDefault(view => ((view as Entry)?.Placeholder ?? (view as Editor)?.Placeholder)?.StartsWith(placeholder, StringComparison.Ordinal) == true);
             if (input is null)
             {
                 return $"No field shows \"{placeholder}\".";

@@ -1,7 +1,7 @@
 // A plain stand-in for the phone's host and screen, not a MAUI platform: the way to start the phone
 // app on a machine without the MAUI workload. It builds the app as MauiProgram does, opens its window
 // as a host would, prints the current page's visible text and takes typed commands:
-//   type <placeholder>: <text>   fill the entry or editor that shows that placeholder
+//   type <placeholder>: <text>   fill the entry or editor whose placeholder starts so
 //   tap <text>                   tap the button, or the label that takes a tap, with that text
 //                                (a text that stands more than once is printed, and tapped, as "<text> #n")
 //   back                         leave the current page

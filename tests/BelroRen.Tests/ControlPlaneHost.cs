@@ -30,6 +30,8 @@ internal sealed class ControlPlaneHost : IAsyncDisposable
 
     public string Url { get; }
 
+    public IServiceProvider Services => app.Services;
+
     public static async Task<ControlPlaneHost> StartAsync()
     {
         var app = ControlPlaneApp.Build(
