@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using BelroRen.Agent;
 using BelroRen.Agent.Services;
 using BelroRen.Shared.Integration;
+using Microsoft.Data.SqlClient;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -118,6 +119,15 @@ public sealed class AgentTests : IDisposable
             () => executor.ExecuteAsync(Query("other_tenant", "POSTGRES://db01/erp"), CancellationToken.None));
         var neither = await Assert.ThrowsAsync<InvalidOperationException>(
             () => executor.ExecuteAsync(Query("other_tenant", "sql01.example"), CancellationToken.None));
+        // SQL Server does not run here: its executor gets as far as the connection attempt.
+        var sqlServerExecutor = BuildAgent(null, ("Agent:AdventureWorksConnectionString", "Connect Timeout=1"))
+            .GetRequiredService<IReadOnlyErpQueryExecutor>();
+        await Assert.ThrowsAsync<SqlException>(() => sqlServerExecutor.ExecuteAsync(
+            Query("other_tenant", "SQLSERVER://sql01.example/AdventureWorks2019") with
+            {
+                Parameters = new Dictionary<string, string> { ["server"] = "tcp:127.0.0.1,9", ["database"] = "AdventureWorks2019" }
+            },
+            CancellationToken.None));
 
         Assert.Equal((3m, "Active Headcount", "Critical"), (fromTenantEntry[0].Value, fromTenantEntry[0].DisplayName, fromTenantEntry[0].Status));
         Assert.Equal(3m, fromScheme[0].Value);
