@@ -56,7 +56,7 @@ public sealed class AgentTunnel
     {
         if (!HasAgent(request.TenantId))
         {
-            return Results.Problem(detail: $"No agent of tenant '{request.TenantId}' has connected.", statusCode: StatusCodes.Status404NotFound);
+            return ControlPlaneApp.Problem(StatusCodes.Status404NotFound, $"No agent of tenant '{request.TenantId}' has connected.");
         }
 
         var waiter = new TaskCompletionSource<AgentDataResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -68,7 +68,7 @@ public sealed class AgentTunnel
         }
         catch (TimeoutException)
         {
-            return Results.Problem(detail: "The tenant's agent did not answer in time.", statusCode: StatusCodes.Status504GatewayTimeout);
+            return ControlPlaneApp.Problem(StatusCodes.Status504GatewayTimeout, "The tenant's agent did not answer in time.");
         }
         finally
         {

@@ -158,7 +158,10 @@ public static class ControlPlaneApp
     private static IResult SignInRequired() =>
         Problem(StatusCodes.Status401Unauthorized, $"Sign in is required: send a valid {UserDirectory.AccessTokenHeader} header.");
 
-    private static IResult Problem(int statusCode, string detail) => Results.Problem(detail: detail, statusCode: statusCode);
+    /// <summary>
+    /// An error answer of the contract: the status code and {"detail": "…"}.
+    /// </summary>
+    internal static IResult Problem(int statusCode, string detail) => Results.Problem(detail: detail, statusCode: statusCode);
 
     private sealed record AgentConnectRequest(string TenantId, string AgentId);
 

@@ -26,9 +26,8 @@ internal sealed class HostScreen(Window window)
                     text.AppendLine(names.TryGetValue(label, out var name) ? $"[{name}]" : label.Text);
                     break;
                 case InputView input when input is Entry or Editor:
-                    var placeholder = input is Entry entry ? entry.Placeholder : ((Editor)input).Placeholder;
                     var value = input is Entry { IsPassword: true } && !string.IsNullOrEmpty(input.Text) ? "****" : input.Text;
-                    text.AppendLine($"<{placeholder}: {value}>");
+                    text.AppendLine($"<{input.Placeholder}: {value}>");
                     break;
             }
         }
@@ -56,7 +55,7 @@ internal sealed class HostScreen(Window window)
         {
             var placeholder = command[5..colon].Trim();
             var input = Visible(CurrentPage).OfType<InputView>()
-                .FirstOrDefault(view => ((view as Entry)?.Placeholder ?? (view as Editor)?.Placeholder)?.StartsWith(placeholder, StringComparison.Ordinal) == true);
+                .FirstOrDefault(view => view.Placeholder?.StartsWith(placeholder, StringComparison.Ordinal) == true);
             if (input is null)
             {
                 return $"No field shows \"{placeholder}\".";
