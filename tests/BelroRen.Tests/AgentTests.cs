@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using BelroRen.Agent;
 using BelroRen.Agent.Services;
 using BelroRen.Shared.Integration;
@@ -128,11 +130,50 @@ public sealed class AgentTests : IDisposable
                 Parameters = new Dictionary<string, string> { ["server"] = "tcp:127.0.0.1,9", ["database"] = "AdventureWorks2019" }
             },
             CancellationToken.None));
+        // Without a connection string the server and database parameters alone make the
+        // connection, and its pre-login packet asks the server for encryption.
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var encryption = ReadPreloginEncryptionAsync(listener);
+        await Assert.ThrowsAsync<SqlException>(() => BuildAgent().GetRequiredService<IReadOnlyErpQueryExecutor>().ExecuteAsync(
+            Query("other_tenant", "SQLSERVER://sql01.example/AdventureWorks2019") with
+            {
+                Parameters = new Dictionary<string, string>
+                {
+                    ["server"] = $"tcp:127.0.0.1,{((IPEndPoint)listener.LocalEndpoint).Port}",
+                    ["database"] = "AdventureWorks2019"
+                }
+            },
+            CancellationToken.None));
 
+        Assert.Equal(1, await encryption);
         Assert.Equal((3m, "Active Headcount", "Critical"), (fromTenantEntry[0].Value, fromTenantEntry[0].DisplayName, fromTenantEntry[0].Status));
         Assert.Equal(3m, fromScheme[0].Value);
         Assert.Equal("Provider 'POSTGRES' is not supported by the agent. Supported providers: Sqlite, SqlServer.", unknown.Message);
         Assert.Contains("'other_tenant'", neither.Message);
+    }
+
+    /// <summary>
+    /// Takes one connection, reads its TDS pre-login packet and returns the value of its ENCRYPTION
+    /// option (0 off, 1 on), then closes the connection.
+    /// </summary>
+    private static async Task<byte> ReadPreloginEncryptionAsync(TcpListener listener)
+    {
+        using var client = await listener.AcceptTcpClientAsync();
+        var stream = client.GetStream();
+        var header = new byte[8];
+        await stream.ReadExactlyAsync(header);
+        var options = new byte[((header[2] << 8) | header[3]) - header.Length];
+        await stream.ReadExactlyAsync(options);
+        for (var token = 0; options[token] != 0xFF; token += 5)
+        {
+            if (options[token] == 0x01)
+            {
+                return options[(options[token + 1] << 8) | options[token + 2]];
+            }
+        }
+
+        throw new InvalidDataException("The pre-login packet has no ENCRYPTION option.");
     }
 
     [Fact]

@@ -56,7 +56,7 @@ internal sealed class SqlServerReadOnlyErpQueryExecutor : DbProviderReadOnlyErpQ
             DataSource = profile.DataSource,
             InitialCatalog = profile.DatabaseName,
             IntegratedSecurity = profile.IntegratedSecurity,
-            Encrypt = false,
+            Encrypt = true,
             TrustServerCertificate = false,
             ApplicationIntent = ApplicationIntent.ReadOnly,
             ApplicationName = "BelroRen.Agent"
