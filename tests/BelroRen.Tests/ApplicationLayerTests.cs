@@ -23,6 +23,9 @@ public sealed class ApplicationLayerTests
         Assert.Contains(cfo.LayoutGrid.Widgets, widget => widget.Id == "widget_revenue_mtd");
         Assert.Equal("widget_oee_overall", other.LayoutGrid.Widgets[0].Id);
         Assert.Equal(("mfg_client_091", "Auditor", 2), (other.TenantId, other.DashboardRole, other.LayoutGrid.Columns));
+        // A grid widget's questions filter on the column that labels its rows.
+        Assert.All(cfo.LayoutGrid.Widgets.Concat(other.LayoutGrid.Widgets).Where(widget => widget.Columns.Count > 0),
+            widget => Assert.Equal(widget.Properties["rowLabel"], Assert.Single(widget.Questioning!.AllowedFilterFields).FieldName));
         await Assert.ThrowsAsync<ArgumentException>(() => service.GetDashboardAsync(Tenant(" "), CancellationToken.None));
     }
 

@@ -123,9 +123,9 @@ public sealed class InMemoryDashboardDefinitionService : IDashboardDefinitionSer
                 DataEndpoint = "/api/v1/metrics/inventory/critical-stockouts",
                 Questioning = CreateLabelQuestioning(
                     "Critical Inventory Gaps",
-                    fieldName: "Item",
+                    fieldName: "Part",
                     suggestionPrefix: "Show item",
-                    aliases: ["part", "location"]),
+                    aliases: ["item", "location"]),
                 Columns =
                 [
                     new GridColumnDefinition { Header = "Part", Field = "Part" },
