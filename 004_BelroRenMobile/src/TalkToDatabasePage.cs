@@ -233,10 +233,11 @@ public sealed class TalkToDatabasePage : ContentPage
 
         try
         {
-            // Any leftover token source from an earlier attempt is cancelled before a new one
-            // replaces it. The new source also cancels permission requests and listening after 30
-            // seconds.
+            // Any leftover token source from an earlier attempt is cancelled and disposed before a
+            // new one replaces it. The new source also cancels permission requests and listening
+            // after 30 seconds.
             _speechCancellationTokenSource?.Cancel();
+            _speechCancellationTokenSource?.Dispose();
             _speechCancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             var microphonePermission = await Permissions.RequestAsync<Permissions.Microphone>();
             var speechPermission = await _speechToText.RequestPermissions(_speechCancellationTokenSource.Token);
@@ -312,12 +313,13 @@ public sealed class TalkToDatabasePage : ContentPage
 
     private void OnRecognitionResultCompleted(object? sender, SpeechToTextRecognitionResultCompletedEventArgs args)
     {
-        // Unsubscribing here also cancels and disposes the token source and clears _isListening.
-        // This happens before the result is shown, so the voice button reads "Use voice" again
-        // even if the submit fails.
-        CleanupSpeechSubscriptions();
+        // The event can arrive off the UI thread, so the cleanup, which also resets the controls,
+        // runs on the main thread. Unsubscribing there also cancels and disposes the token source
+        // and clears _isListening. This happens before the result is shown, so the voice button
+        // reads "Use voice" again even if the submit fails.
         MainThread.BeginInvokeOnMainThread(() =>
         {
+            CleanupSpeechSubscriptions();
             if (!args.RecognitionResult.IsSuccessful)
             {
                 _statusLabel.Text = args.RecognitionResult.Exception?.Message ?? "Voice recognition did not complete successfully.";

@@ -326,9 +326,9 @@ public sealed class WidgetQueryPage : ContentPage
 
         try
         {
-            // Any earlier token source is cancelled before it is replaced. It is not disposed
-            // here.
+            // Any earlier token source is cancelled and disposed before it is replaced.
             _speechCancellationTokenSource?.Cancel();
+            _speechCancellationTokenSource?.Dispose();
             // The 30-second timeout covers the permission request as well as the listening
             // session.
             _speechCancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(30));
@@ -404,11 +404,12 @@ public sealed class WidgetQueryPage : ContentPage
     private void OnRecognitionResultCompleted(object? sender, SpeechToTextRecognitionResultCompletedEventArgs args)
     {
         // Unsubscribes before the question is submitted, so a later session cannot deliver a
-        // second completion into this one.
-        CleanupSpeechSubscriptions();
-
+        // second completion into this one. The cleanup also resets the controls, so it runs on the
+        // main thread, like the rest of the handler.
         MainThread.BeginInvokeOnMainThread(() =>
         {
+            CleanupSpeechSubscriptions();
+
             if (!args.RecognitionResult.IsSuccessful)
             {
                 _statusLabel.Text = args.RecognitionResult.Exception?.Message ?? "Voice recognition did not complete successfully.";
