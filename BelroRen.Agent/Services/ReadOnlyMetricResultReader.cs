@@ -314,7 +314,7 @@ internal static class ReadOnlyMetricResultReader
         var value = 0m;
         var unit = query.Unit;
         // Cells stays empty when there is no row, and then no summary row is produced.
-        var cells = (IReadOnlyDictionary<string, string>)new Dictionary<string, string>();
+        IReadOnlyDictionary<string, string> cells = new Dictionary<string, string>();
         if (await reader.ReadAsync(cancellationToken))
         {
             cells = ReadCells(reader);

@@ -1,5 +1,3 @@
-using BelroRen.Agent.Services;
-
 namespace BelroRen.Agent.Services;
 
 /// <summary>
