@@ -10,14 +10,9 @@ public sealed class AgentOptions
 {
     public const string SectionName = "Agent";
 
-    private static string BuildDefaultControlPlaneUrl()
-    {
-        return "http://control-plane.example/";
-    }
-
     public string AgentId { get; set; } = "agent-dev-local";
     public string TenantId { get; set; } = "mfg_client_091";
-    public string ControlPlaneUrl { get; set; } = BuildDefaultControlPlaneUrl();
+    public string ControlPlaneUrl { get; set; } = "http://control-plane.example/";
     public string AdventureWorksConnectionString { get; set; } = string.Empty;
     /// <summary>
     /// Tenant keys match regardless of case, so "Tenant_A" and "tenant_a" collide as one entry.
