@@ -1,5 +1,6 @@
 using System.Data.Common;
 using BelroRen.Agent.Configuration;
+using BelroRen.Shared.Integration;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Options;
 
@@ -12,7 +13,7 @@ internal sealed class SqlServerReadOnlyErpQueryExecutor : DbProviderReadOnlyErpQ
     {
     }
 
-    public override string ProviderName => "SqlServer";
+    public override string ProviderName => DatabaseProviderNames.SqlServer;
 
     protected override DbConnection CreateConnection(ResolvedConnectionProfile profile)
     {

@@ -1,5 +1,6 @@
 using System.Data.Common;
 using BelroRen.Agent.Configuration;
+using BelroRen.Shared.Integration;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Options;
 
@@ -12,7 +13,7 @@ internal sealed class SqliteReadOnlyErpQueryExecutor : DbProviderReadOnlyErpQuer
     {
     }
 
-    public override string ProviderName => "Sqlite";
+    public override string ProviderName => DatabaseProviderNames.Sqlite;
 
     protected override DbConnection CreateConnection(ResolvedConnectionProfile profile)
     {
